@@ -106,15 +106,18 @@ namespace KBiHscniBD{
         {
             try
             {
-                // The payload is stored before the call, so a later reconnect replays it even if
-                // this login fails.
-                g_data_in = p_data_in;
-
                 Object[] vpDatoIN = (Object[])p_data_in;
                 
                 Object[] pDataOUT;
                 int result = com.ProgramLogin(vpDatoIN, out pDataOUT, out p_txtError);
                 p_data_out = pDataOUT;
+
+                // The payload is stored only once the server has accepted it, so a later reconnect
+                // replays the last successful login.
+                if (result != 1)
+                {
+                    g_data_in = p_data_in;
+                }
 
                 return result;
             }

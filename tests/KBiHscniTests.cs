@@ -272,4 +272,15 @@ public class KBiHscniTests : IDisposable
         Restart();
         Assert.Equal("ana", Records("SELECT usuario FROM llamadas ORDER BY rowid DESC LIMIT 1", DBNull.Value).Rows[0][0]);
     }
+
+    [Fact]
+    public void TheReconnectReplaysTheLastAcceptedLogin()
+    {
+        Login("ana");
+        Assert.Equal(1, Login(""));
+        Restart();
+        object dataOut;
+        string error;
+        Assert.Equal(0, client.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
+    }
 }
