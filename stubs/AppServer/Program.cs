@@ -209,7 +209,7 @@ namespace AppServer
         public object AS_GetProviderNames()
         {
             Registrar("AS_GetProviderNames");
-            return string.Join(",", Query("SELECT name FROM sqlite_master WHERE type = 'table'").AsEnumerable().Select(r => r[0]));
+            return string.Join(",", Query("SELECT name FROM sqlite_master WHERE type = 'table'").Rows.Cast<DataRow>().Select(r => r[0]));
         }
 
         public object AS_GetParams(string ProviderName, ref object OwnerData)
