@@ -35,8 +35,7 @@ namespace KBiHscniBD{
     {
         /// <summary>
         /// This text is appended to the exception type name when a connection or timeout failure
-        /// reaches the COM caller without a reconnect. The caller is expected to show it to the
-        /// user.
+        /// reaches the COM caller. The caller is expected to show it to the user.
         /// </summary>
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         private KBiHscniBD.ServiceReference.IKBiHscniWCF com;
@@ -96,8 +95,13 @@ namespace KBiHscniBD{
             g_valueA = valueA;
             g_valueB = valueB;
 
-            // The new channel replaces the field without closing the one it held before.
+            // The new channel replaces the field, and the one it held before is aborted.
             ServiceWrapper<KBiHscniBD.ServiceReference.IKBiHscniWCF> service = new ServiceWrapper<KBiHscniBD.ServiceReference.IKBiHscniWCF>(valueA, valueB);
+
+            if (this.com != null)
+            {
+                ((System.ServiceModel.IClientChannel)this.com).Abort();
+            }
 
             this.com = service.Channel;
         }
@@ -122,8 +126,8 @@ namespace KBiHscniBD{
                 return result;
             }
             catch (FaultException Fault) { throw new System.Runtime.InteropServices.COMException(Fault.Message); }
-            catch (CommunicationException Exc) { p_data_out = 0; p_txtError = Exc.Message; return 0; }
-            catch (TimeoutException Exc) { p_data_out = 0; p_txtError = Exc.Message;  return 0; }
+            catch (CommunicationException Exc) { p_data_out = 0; p_txtError = Exc.Message; return 1; }
+            catch (TimeoutException Exc) { p_data_out = 0; p_txtError = Exc.Message;  return 1; }
             catch (Exception exp){ throw new System.Runtime.InteropServices.COMException(exp.Message); }        
         }
 
@@ -247,14 +251,9 @@ namespace KBiHscniBD{
 
                                             return result;
                                             }
-            catch (TimeoutException) { InicializaServer();
-                                        Object[] vpDatoIN = (Object[])pDataIN;
-
-                                        Object[] pDataOUTTemp;
-                                        int result = com.EjecutarSQL(vpDatoIN, out pDataOUTTemp, out pStError);
-                                        pDataOUT = pDataOUTTemp;
-
-                                        return result;
+            // The server may have run a timed-out statement already, so it is not sent again.
+            catch (TimeoutException Exc) { InicializaServer();
+                                        throw new System.Runtime.InteropServices.COMException(Exc.GetType().FullName + "  " + Message);
             }
             catch (Exception exp) { throw new System.Runtime.InteropServices.COMException(exp.GetType().FullName + "  " + exp.Message); }       
         }
@@ -295,20 +294,9 @@ namespace KBiHscniBD{
                                                     return result;
                                                 }
                                             }
-            catch (TimeoutException) { InicializaServer();
-
-                                        object result;
-
-                                        result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                                        if (result == null)
-                                        {
-                                            return System.DBNull.Value;
-                                        }
-                                        else
-                                        {
-                                            return result;
-                                        }
+            // The server may have applied a timed-out delta already, so it is not sent again.
+            catch (TimeoutException Exc) { InicializaServer();
+                                        throw new System.Runtime.InteropServices.COMException(Exc.GetType().FullName + Message);
                                     }
             catch (Exception Exc) { throw new System.Runtime.InteropServices.COMException(Exc.GetType().FullName + Exc.Message); }
         }

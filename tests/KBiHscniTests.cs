@@ -3,6 +3,7 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using AppServer;
@@ -51,6 +52,25 @@ public class KBiHscniTests : IDisposable
         DataTable table = new DataTable();
         table.ReadXml(new MemoryStream(xml));
         return table;
+    }
+
+    private static byte[] Delta(string tabla, params long[] valores)
+    {
+        DataTable delta = new DataTable(tabla);
+        delta.Columns.Add("a", typeof(long));
+        foreach (long valor in valores)
+        {
+            delta.Rows.Add(valor);
+        }
+        StringWriter xml = new StringWriter();
+        delta.WriteXml(xml, XmlWriteMode.WriteSchema);
+        return System.Text.Encoding.UTF8.GetBytes(xml.ToString());
+    }
+
+    // Makes the client's current channel give up on a call after a fifth of a second.
+    private void ShortTimeout()
+    {
+        ((IContextChannel)typeof(KBiHscni).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client)).OperationTimeout = TimeSpan.FromMilliseconds(200);
     }
 
     private string LastCall(string operacion)
@@ -152,17 +172,29 @@ public class KBiHscniTests : IDisposable
         string error;
         int errorCount;
         client.EjecutarSQL(new object[] { "CREATE TABLE upd1 (a UNIQUE)" }, out dataOut, out error);
-        DataTable delta = new DataTable("upd1");
-        delta.Columns.Add("a", typeof(long));
-        delta.Rows.Add(1L);
-        delta.Rows.Add(2L);
-        StringWriter xml = new StringWriter();
-        delta.WriteXml(xml, XmlWriteMode.WriteSchema);
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(xml.ToString());
+        byte[] bytes = Delta("upd1", 1L, 2L);
         Assert.Equal(DBNull.Value, client.AS_ApplyUpdates("upd1", bytes, -1, out errorCount, ref ownerData));
         Assert.Equal(2, Records("SELECT a FROM upd1", DBNull.Value).Rows.Count);
         Assert.Contains("UNIQUE", (string)client.AS_ApplyUpdates("upd1", bytes, -1, out errorCount, ref ownerData));
         Assert.Equal(2, errorCount);
+    }
+
+    [Fact]
+    public void ATimedOutWriteIsNotSentAgain()
+    {
+        Login("ana");
+        object dataOut, ownerData = null;
+        string error;
+        int errorCount;
+        // Each row inserted into lenta keeps the server busy for longer than the shortened timeout.
+        client.EjecutarSQL(new object[] { "CREATE TABLE lenta (a)", "CREATE TABLE n (i)",
+            "INSERT INTO n WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 10000) SELECT x FROM c",
+            "CREATE TRIGGER demora AFTER INSERT ON lenta BEGIN SELECT count(*) FROM n a, n b; END" }, out dataOut, out error);
+        ShortTimeout();
+        Assert.Throws<COMException>(() => client.EjecutarSQL(new object[] { "INSERT INTO lenta VALUES (1)" }, out dataOut, out error));
+        ShortTimeout();
+        Assert.Throws<COMException>(() => client.AS_ApplyUpdates("lenta", Delta("lenta", 2L), -1, out errorCount, ref ownerData));
+        Assert.Equal(2, Records("SELECT a FROM lenta", DBNull.Value).Rows.Count);
     }
 
     [Fact]
@@ -231,7 +263,7 @@ public class KBiHscniTests : IDisposable
         host.Abort();
         object dataOut;
         string error;
-        Assert.Equal(0, client.ProgramLogin(new object[] { "ana" }, out dataOut, out error));
+        Assert.Equal(1, client.ProgramLogin(new object[] { "ana" }, out dataOut, out error));
         Assert.NotEmpty(error);
         Restart();
         client.Set_Appserver("localhost", port.ToString());
@@ -268,6 +300,7 @@ public class KBiHscniTests : IDisposable
         Restart();
         object dataOut;
         string error;
+        Assert.Throws<COMException>(() => client.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
         Assert.Equal(0, client.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
         Restart();
         Assert.Equal("ana", Records("SELECT usuario FROM llamadas ORDER BY rowid DESC LIMIT 1", DBNull.Value).Rows[0][0]);
@@ -281,6 +314,7 @@ public class KBiHscniTests : IDisposable
         Restart();
         object dataOut;
         string error;
+        Assert.Throws<COMException>(() => client.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
         Assert.Equal(0, client.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
     }
 }
