@@ -1,7 +1,6 @@
 using System;
 using System.ServiceModel;
 using System.Runtime.InteropServices;
-using System.Windows;
 using KactusDiscovery;
 
 namespace KBiHscniBD{
