@@ -368,26 +368,26 @@ namespace KBiHscniBD{
 
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            Object[] Parametrosao;
+            Object[] Parametros;
 
             // A DBNull here becomes { "" }. Any other value must already be an object array, or
             // the cast throws before the try block and so escapes without COMException wrapping.
             if (!(Data is System.DBNull))
             {
-                Parametrosao = (Object[])Data;
+                Parametros = (Object[])Data;
             }
             else
             {
-                Parametrosao = new object[1];
-                Parametrosao[0] = "";
+                Parametros = new object[1];
+                Parametros[0] = "";
             }            
 
             try
             {
-                return com.AS_DataRequest(ProviderName, Parametrosao);
+                return com.AS_DataRequest(ProviderName, Parametros);
             }
             catch (FaultException Exc) { throw new System.Runtime.InteropServices.COMException(Exc.Message); }
-            catch (CommunicationException) { InicializaServer(); return com.AS_DataRequest(ProviderName, Parametrosao); }
+            catch (CommunicationException) { InicializaServer(); return com.AS_DataRequest(ProviderName, Parametros); }
             catch (TimeoutException Exc) { throw new System.Runtime.InteropServices.COMException(Exc.GetType().FullName + Message); }
             catch (Exception Exc) { throw new System.Runtime.InteropServices.COMException(Exc.GetType().FullName + Exc.Message); }
         }
