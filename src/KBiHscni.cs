@@ -320,7 +320,7 @@ namespace KBiHscniBD{
             // Anything that is not already an object array, including a single scalar, is wrapped
             // in a one-element array, because the contract takes object[]. For example, 5 becomes
             // { 5 }.
-            if (!(Params is Object[] && !(Params is DBNull)))
+            if (!(Params is Object[]))
             {
                 Parametros = new object[] { Params };
             }
