@@ -206,8 +206,7 @@ namespace KBiHscniBD{
             {
                 Object[] vpDatoIN = (Object[])pDataIN;
 
-                int result = com.GenerarRMT(vpDatoIN);
-                return result;
+                return com.GenerarRMT(vpDatoIN);
             }
             catch (FaultException Fault) { throw new System.Runtime.InteropServices.COMException(Fault.Message); }
             catch (CommunicationException Exc) { throw new System.Runtime.InteropServices.COMException(Exc.GetType().FullName + "  " + Message); }
