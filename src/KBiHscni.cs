@@ -48,8 +48,8 @@ namespace KBiHscniBD{
         private object g_data_out;
         private string g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         #region Dispose
         public void Dispose()
@@ -78,7 +78,7 @@ namespace KBiHscniBD{
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
 
             // During a replay, the login writes into the stored output and error fields rather
             // than the caller's variables.
@@ -91,8 +91,8 @@ namespace KBiHscniBD{
         #region Implementacion KBiHscni
         public void Set_Appserver(String valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = valueA;
+            g_port = valueB;
 
             // The new channel replaces the field, and the one it held before is aborted.
             ServiceWrapper<KBiHscniBD.ServiceReference.IKBiHscniWCF> service = new ServiceWrapper<KBiHscniBD.ServiceReference.IKBiHscniWCF>(valueA, valueB);
